@@ -85,7 +85,7 @@ namespace GK2.ZombieLogistics
                     return false;
                 }
 
-                if (status != NetworkBuildStatus.Success)
+                if (status != NetworkBuildStatus.Ready)
                 {
                     return true;
                 }
@@ -393,7 +393,7 @@ namespace GK2.ZombieLogistics
                     return false;
                 }
 
-                if (status != NetworkBuildStatus.Success)
+                if (status != NetworkBuildStatus.Ready)
                 {
                     SharedStorageBridge.WarnRateLimited(
                         "Caretaker delivery check could not build the all-zone network; using vanilla behavior.");

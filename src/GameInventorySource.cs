@@ -137,7 +137,7 @@ namespace GK2.ZombieLogistics
                 return result;
             }
 
-            InventoryRemovalResult resolved = InventoryRemovalAccounting.Resolve(
+            RemoveItemsResult resolved = InventoryRemovalAccounting.Resolve(
                 itemId, before, after, removed, result.Failure);
             result.RemovedCount = resolved.RemovedCount;
             result.Items = resolved.Items;

@@ -82,7 +82,7 @@ namespace GK2.ZombieLogistics
                     out var depositTarget);
                 // Unlike the caretaker, any failed build, including a blocked one, releases the
                 // order.
-                if (status != NetworkBuildStatus.Success)
+                if (status != NetworkBuildStatus.Ready)
                 {
                     SharedStorageBridge.WarnRateLimited(
                         "Gardener pickup network is not ready; releasing the stale order.");
@@ -599,7 +599,7 @@ namespace GK2.ZombieLogistics
                     return false;
                 }
 
-                if (status != NetworkBuildStatus.Success)
+                if (status != NetworkBuildStatus.Ready)
                 {
                     SharedStorageBridge.WarnRateLimited(
                         "Gardener plant check could not build the all-zone network; using vanilla behavior.");

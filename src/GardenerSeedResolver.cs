@@ -6,7 +6,7 @@ namespace GK2.ZombieLogistics
     internal static class GardenerSeedResolver
     {
         /// <summary>
-        /// Picks the first candidate whose total across the network covers need. Unavailable means
+        /// Picks the first candidate whose total across the network covers need. Insufficient means
         /// there were usable ids but none had enough. Failed means there were no usable ids, or a
         /// delegate threw.
         /// </summary>
@@ -58,7 +58,7 @@ namespace GK2.ZombieLogistics
                     }
                 }
 
-                return hasCandidate ? GardenerSeedResolution.Unavailable : GardenerSeedResolution.Failed;
+                return hasCandidate ? GardenerSeedResolution.Insufficient : GardenerSeedResolution.Failed;
             }
             catch (Exception)
             {

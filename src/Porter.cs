@@ -87,7 +87,7 @@ namespace GK2.ZombieLogistics
                     return;
                 }
 
-                if (status == NetworkBuildStatus.Success)
+                if (status == NetworkBuildStatus.Ready)
                 {
                     __result = network.GetTotal(itemId);
                 }
