@@ -73,16 +73,20 @@ namespace BepInEx.Bootstrap
         public static readonly Dictionary<string, PluginInfo> PluginInfos = new Dictionary<string, PluginInfo>();
         private static readonly List<BaseUnityPlugin> Loaded = new List<BaseUnityPlugin>();
 
-        // Registers each plug-in, creates it and calls its Awake, in the order given.
+        // Creates and registers every plug-in given, then calls their Awake in the order given.
         public static void Load(params Type[] pluginTypes)
         {
+            int first = Loaded.Count;
             foreach (Type type in pluginTypes)
             {
                 PluginInfo info = new PluginInfo();
-                PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID] = info;
                 info.Instance = (BaseUnityPlugin)Activator.CreateInstance(type, true);
+                PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID] = info;
                 Loaded.Add(info.Instance);
-                Call(info.Instance, "Awake");
+            }
+            for (int i = first; i < Loaded.Count; i++)
+            {
+                Call(Loaded[i], "Awake");
             }
         }
 
