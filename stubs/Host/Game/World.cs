@@ -90,8 +90,7 @@ public sealed class MovementComponent
 {
     public enum StartPathResult
     {
-        Success,
-        Failed
+        Success
     }
 
     public Vector3? Destination;
