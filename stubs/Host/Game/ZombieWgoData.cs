@@ -249,14 +249,11 @@ public sealed class ZombieWgoData : WgoData
             return false;
         }
         PorterStationDef stationDef = GameBalance.Me.GetData<PorterStationDef>(AttachedWgoData.id);
-        foreach (NeedItemData item in stationDef.items)
+        foreach (NeedItemData item in stationDef.items.FindAll(need => AttachedWgoData.GetGameResInt(need.id) == 1))
         {
             foreach (WgoData container in WorldZoneData.MultiInventoryWgoDatas)
             {
-                if (AttachedWgoData.GetGameResInt(item.id) == 1)
-                {
-                    PorterTryTakeItemFromInventory(container.Inventory, item);
-                }
+                PorterTryTakeItemFromInventory(container.Inventory, item);
             }
         }
         PorterFillRemainingEmptySlotsEvenly(stationDef);
