@@ -20,13 +20,14 @@ namespace GK2.ZombieLogistics.Tests
                 station.items.Add(new NeedItemData { id = id });
                 porter.AttachedWgoData.SetGameRes(id, 1);
             }
+            station.items.Add(new NeedItemData { id = "berry" });
             GameBalance.Me.data.Add(station);
             Home.Definition.porterStartPoint = "start";
             Home.Definition.porterEndPoint = "end";
             MainGame.WorldData.gdPointsData.points.Add(new GDPointData { id = "start", Position = new Vector3(-5f, 0f, 0f) });
             MainGame.WorldData.gdPointsData.points.Add(new GDPointData { id = "end", Position = new Vector3(-50f, 0f, 0f) });
             home = Chest(Home, "chest_home", 10f, "log", 1);
-            far = Chest(Far, "chest_far", 10f, "log", 8, "stone", 8, "boulder", 1);
+            far = Chest(Far, "chest_far", 10f, "log", 8, "stone", 8, "boulder", 1, "berry", 4);
         }
 
         private string Cargo()
@@ -54,7 +55,7 @@ namespace GK2.ZombieLogistics.Tests
             porter.PorterFillRemainingEmptySlotsEvenly(station);
 
             Assert.Equal("boulder=1 log=2 stone=3", Cargo());
-            Assert.Equal(new[] { 0, 7, 5 }, new[] { Count(home, "log"), Count(far, "log"), Count(far, "stone") });
+            Assert.Equal(new[] { 0, 7, 5, 4 }, new[] { Count(home, "log"), Count(far, "log"), Count(far, "stone"), Count(far, "berry") });
         }
 
         [Fact]
