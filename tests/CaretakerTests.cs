@@ -17,6 +17,12 @@ namespace GK2.ZombieLogistics.Tests
             Home.orders.Add(order);
         }
 
+        private void TakeOrderAndHeadForContainer()
+        {
+            caretaker.CaretakerTryGetNewOrder();
+            caretaker.CaretakerTryMoveToNearestInventoryWithRequiredItemCountToPickUp();
+        }
+
         [Fact]
         public void Order_search_counts_the_other_zone_and_outside_it_the_game_check_stands()
         {
@@ -48,8 +54,7 @@ namespace GK2.ZombieLogistics.Tests
             Chest(Far, "chest_far", 1f, "berry", 5);
             Load();
 
-            caretaker.CaretakerTryGetNewOrder();
-            caretaker.CaretakerTryMoveToNearestInventoryWithRequiredItemCountToPickUp();
+            TakeOrderAndHeadForContainer();
             Assert.Equal(near.Position, caretaker.MovementComponent.Destination);
         }
 
@@ -75,8 +80,7 @@ namespace GK2.ZombieLogistics.Tests
             WgoData far = Chest(Far, "chest_far", 10f, "berry", 10);
             Load();
             caretaker.CaretakerPortableItem = new Item("berry", 1);
-            caretaker.CaretakerTryGetNewOrder();
-            caretaker.CaretakerTryMoveToNearestInventoryWithRequiredItemCountToPickUp();
+            TakeOrderAndHeadForContainer();
 
             caretaker.CaretakerTryPickUpFromInventory(1f);
             Assert.Equal(2, Count(anchor, "berry"));
@@ -94,8 +98,7 @@ namespace GK2.ZombieLogistics.Tests
             WgoData home = Chest(Home, "chest_home", 4f, "berry", 2);
             WgoData far = Chest(Far, "chest_far", 10f, "berry", 3);
             Load();
-            caretaker.CaretakerTryGetNewOrder();
-            caretaker.CaretakerTryMoveToNearestInventoryWithRequiredItemCountToPickUp();
+            TakeOrderAndHeadForContainer();
             far.Inventory.RemoveItemById("berry", 1);
 
             caretaker.CaretakerTryPickUpFromInventory(1.5f);
@@ -113,8 +116,7 @@ namespace GK2.ZombieLogistics.Tests
             WgoData home = Chest(Home, "chest_home", 4f, "berry", 5);
             WgoData far = Chest(Far, "chest_far", 10f, "berry", 5);
             Load();
-            caretaker.CaretakerTryGetNewOrder();
-            caretaker.CaretakerTryMoveToNearestInventoryWithRequiredItemCountToPickUp();
+            TakeOrderAndHeadForContainer();
             Settings.ExcludedContainerIdsRaw.Value = "chest_home";
 
             caretaker.CaretakerTryPickUpFromInventory(1.5f);

@@ -112,11 +112,6 @@ namespace GK2.ZombieLogistics.Tests
             return wgo;
         }
 
-        protected static T Call<T>(object target, string method, params object[] args)
-        {
-            return (T)AccessTools.Method(target.GetType(), method).Invoke(target, args);
-        }
-
         public void Dispose()
         {
             Chainloader.Unload();

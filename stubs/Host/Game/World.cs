@@ -12,7 +12,7 @@ public sealed class SGuid
 
     private readonly string value;
 
-    public SGuid(string value)
+    private SGuid(string value)
     {
         this.value = value;
     }

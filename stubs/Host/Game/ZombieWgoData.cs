@@ -12,7 +12,6 @@ public sealed class ZombieWgoData : WgoData
     public enum ZombieCaretakerState
     {
         Idle,
-        MoveToInventory,
         MoveToZombie,
         MoveToStation
     }
@@ -20,7 +19,6 @@ public sealed class ZombieWgoData : WgoData
     public enum ZombieGardenerState
     {
         Idle,
-        TakeSeeds,
         MoveToTarget,
         MoveToStation
     }
@@ -60,7 +58,6 @@ public sealed class ZombieWgoData : WgoData
             {
                 order.IsTaken = true;
                 caretakerExecutingOrder = order.UniqueId;
-                CaretakerState = ZombieCaretakerState.MoveToInventory;
                 return true;
             }
         }
@@ -125,7 +122,6 @@ public sealed class ZombieWgoData : WgoData
 
     private bool CaretakerTryMoveToCurrentTarget()
     {
-        CaretakerState = ZombieCaretakerState.MoveToInventory;
         return MoveTo(MainGame.WorldData.GetWgoData(caretakerCurrentTargetUniqueId));
     }
 
@@ -172,7 +168,6 @@ public sealed class ZombieWgoData : WgoData
             {
                 order.IsTaken = true;
                 gardenerExecutingOrder = order.UniqueId;
-                GardenerState = ZombieGardenerState.TakeSeeds;
                 return true;
             }
         }
