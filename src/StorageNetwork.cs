@@ -221,7 +221,7 @@ namespace GK2.ZombieLogistics
 
                 result.Lines.Clear();
 
-                if (ex is WithdrawalMutationException)
+                if (ex is WithdrawalMutationException || ex is WithdrawalMutationUnknownException)
                 {
                     throw;
                 }

@@ -14,6 +14,7 @@ namespace GK2.ZombieLogistics.Tests
         internal int Extra;
         internal bool FailAfterRemove;
         internal bool RestoreFails;
+        internal bool CountUnknown;
 
         internal FakeSource(string id, float distance, int berries)
         {
@@ -36,7 +37,7 @@ namespace GK2.ZombieLogistics.Tests
         {
             int taken = Math.Min(Berries, count + Extra);
             Berries -= taken;
-            RemoveItemsResult result = new RemoveItemsResult { RemovedCount = taken };
+            RemoveItemsResult result = new RemoveItemsResult { RemovedCount = taken, CountUnknown = CountUnknown };
             result.Items.Add(new Item(itemId, taken));
             result.Failure = FailAfterRemove ? new InvalidOperationException("remove failed") : null;
             return result;
@@ -123,12 +124,14 @@ namespace GK2.ZombieLogistics.Tests
         [InlineData("failure", typeof(WithdrawalMutationException), 3)]
         [InlineData("extra", typeof(WithdrawalMutationException), 3)]
         [InlineData("restore fails", typeof(WithdrawalRollbackException), 0)]
+        [InlineData("count unknown", typeof(WithdrawalMutationUnknownException), 0)]
         public void A_withdrawal_that_fails_after_taking_rolls_back_and_says_so(string fault, Type thrown, int left)
         {
             FakeSource first = new FakeSource("first", 1f, 3)
             {
                 FailAfterRemove = fault == "failure" || fault == "restore fails",
                 RestoreFails = fault == "restore fails",
+                CountUnknown = fault == "count unknown",
                 Extra = fault == "extra" ? 1 : 0
             };
             FakeSource rejected = new FakeSource("rejected", 2f, 5);
