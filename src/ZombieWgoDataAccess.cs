@@ -868,7 +868,7 @@ namespace GK2.ZombieLogistics
                 // path leaves the zombie flagged as staying at the station.
                 SetGameRes.Invoke(zombie, new object[] { "is_staying_at_porter_station", 0 });
                 SetGameRes.Invoke(zombie, new object[] { "is_moving_to_target_world_zone", 1 });
-                SetTrigger.Invoke(zombie.AttachedWgoData, new object[] { "path_anim" });
+                SetTrigger.Invoke(zombie, new object[] { "path_anim" });
                 SetLayerWeight.Invoke(zombie, new object[] { 4, 1f });
                 zombie.IsInteractable = true;
                 return true;
