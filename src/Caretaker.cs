@@ -17,7 +17,7 @@ namespace GK2.ZombieLogistics
             // Passed to CaretakerFail by the outer catch. It turns true once units have left
             // storage, so an unexpected exception after that point is reported as having a
             // possible inventory change.
-            var releasePersistedRetry = false;
+            var storageDebited = false;
             try
             {
                 if (ZombieLogisticsPlugin.Settings == null ||
@@ -170,7 +170,7 @@ namespace GK2.ZombieLogistics
                 }
 
                 // Set before the portable is built: from here on, storage has been debited.
-                releasePersistedRetry = true;
+                storageDebited = true;
                 // The portable carries the full order count, not just the withdrawn shortfall.
                 // With an order of 5, 2 carried and 3 withdrawn, it holds 5.
                 var portable = BuildCaretakerPortable(withdrawal, order.Item.id, order.Item.Count);
@@ -237,7 +237,7 @@ namespace GK2.ZombieLogistics
                 SharedStorageBridge.ErrorRateLimited("Caretaker pickup adapter failed: " +
                                                      ex.GetType().Name + ": " + ex.Message);
                 // Only reports a change when the throw came after the withdrawal succeeded.
-                if (!ZombieWgoDataAccess.CaretakerFail(__instance, releasePersistedRetry))
+                if (!ZombieWgoDataAccess.CaretakerFail(__instance, storageDebited))
                 {
                     SharedStorageBridge.ErrorRateLimited("Caretaker fail path failed.");
                 }
