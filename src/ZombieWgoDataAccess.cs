@@ -245,7 +245,7 @@ namespace GK2.ZombieLogistics
                 ZombieFailureGuardAccess.Mark(zombie, ZombieRole.Caretaker);
             }
 
-            var withinBudget = false;
+            var completed = false;
             try
             {
                 if (zombie == null)
@@ -258,19 +258,19 @@ namespace GK2.ZombieLogistics
                 CaretakerStop.Invoke(zombie, null);
                 zombie.CaretakerState = ZombieWgoData.ZombieCaretakerState.MoveToStation;
                 CaretakerGetNext.Invoke(zombie, null);
-                withinBudget = true;
+                completed = true;
             }
             catch (Exception exception)
             {
                 LogAdapterException("CaretakerFail", exception);
             }
 
-            if (!withinBudget || forceGuard)
+            if (!completed || forceGuard)
             {
                 ZombieFailureGuardAccess.Mark(zombie, ZombieRole.Caretaker);
             }
 
-            return withinBudget;
+            return completed;
         }
 
         internal static OrderBase GetGardenerOrder(ZombieWgoData zombie)
@@ -379,7 +379,7 @@ namespace GK2.ZombieLogistics
                 ZombieFailureGuardAccess.Mark(zombie, ZombieRole.Gardener);
             }
 
-            var withinBudget = false;
+            var completed = false;
             try
             {
                 if (zombie == null)
@@ -389,19 +389,19 @@ namespace GK2.ZombieLogistics
 
                 zombie.GardenerState = ZombieWgoData.ZombieGardenerState.MoveToStation;
                 GardenerMoveToStation.Invoke(zombie, null);
-                withinBudget = true;
+                completed = true;
             }
             catch (Exception exception)
             {
                 LogAdapterException("GardenerFail", exception);
             }
 
-            if (!withinBudget || forceGuard)
+            if (!completed || forceGuard)
             {
                 ZombieFailureGuardAccess.Mark(zombie, ZombieRole.Gardener);
             }
 
-            return withinBudget;
+            return completed;
         }
 
         /// <summary>
