@@ -19,7 +19,7 @@ namespace GK2.ZombieLogistics
 
             try
             {
-                var status = ZombieWgoDataAccess.PorterCheckDeliveryStartGlobal(
+                var started = ZombieWgoDataAccess.PorterCheckDeliveryStartGlobal(
                     __instance,
                     out var executionStatus);
                 if (executionStatus == PorterExecutionStatus.Skipped)
@@ -39,7 +39,7 @@ namespace GK2.ZombieLogistics
                 }
 
                 // False with any other execution status leaves the start to vanilla.
-                if (!status)
+                if (!started)
                 {
                     return true;
                 }
