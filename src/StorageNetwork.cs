@@ -189,16 +189,16 @@ namespace GK2.ZombieLogistics
                     // this line.
                     if (removedCount > toTake)
                     {
-                        RollbackResult ghostRollback = RollbackPartial(result, EmptyTransferredCounts());
+                        RollbackResult overRemovalRollback = RollbackPartial(result, EmptyTransferredCounts());
                         result.Success = false;
                         // Lines are cleared before throwing, so the catch below finds nothing to
                         // restore a second time.
                         result.Lines.Clear();
 
-                        if (!ghostRollback.Complete)
+                        if (!overRemovalRollback.Complete)
                         {
                             throw new WithdrawalRollbackException(new InvalidOperationException(
-                                "Source removed more items than requested and rollback did not complete."), ghostRollback);
+                                "Source removed more items than requested and rollback did not complete."), overRemovalRollback);
                         }
 
                         throw new WithdrawalMutationException(new InvalidOperationException(
