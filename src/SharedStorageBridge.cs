@@ -28,7 +28,7 @@ namespace GK2.ZombieLogistics
         /// Warnings and errors are keyed by their full message text. Messages with different
         /// interpolated detail are therefore throttled separately.
         /// </summary>
-        private static readonly LogRateLimiter WarningRateLimiter = new LogRateLimiter(30000, 256);
+        private static readonly LogRateLimiter WarningRateLimiter = new LogRateLimiter(WarningIntervalMilliseconds, 256);
         private static readonly LogRateLimiter ErrorRateLimiter = new LogRateLimiter(30000, 256);
         private static readonly LogRateLimiter VerboseRateLimiter = new LogRateLimiter(60000, 256);
 
